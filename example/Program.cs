@@ -28,6 +28,7 @@ namespace Dalsavan.RFID.LF
             }
 
             // 2. Reader version and serial number
+            // GetSerialNumber always gives back 5 bytes, left 0 from the first page it could not read
             Console.WriteLine("GetReaderVersion: " + clsReader.GetReaderVersion(ref arrVer) + " " + Text(arrVer));
             Console.WriteLine("GetSerialNumber: " + clsReader.GetSerialNumber(ref arrSerial) + " " + Convert.ToHexString(arrSerial));
 
