@@ -28,8 +28,8 @@ namespace Dalsavan.RFID.LF
             }
 
             // 2. Reader version and serial number
-            // GetSerialNumber always gives back 5 bytes, left 0 from the first page it could not read
             Console.WriteLine("GetReaderVersion: " + clsReader.GetReaderVersion(ref arrVer) + " " + Text(arrVer));
+            // GetSerialNumber always gives back 5 bytes, left 0 from the first page it could not read
             Console.WriteLine("GetSerialNumber: " + clsReader.GetSerialNumber(ref arrSerial) + " " + Convert.ToHexString(arrSerial));
 
             // 3. Search the tag
