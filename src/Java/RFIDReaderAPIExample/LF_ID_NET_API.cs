@@ -103,26 +103,26 @@ namespace Dalsavan.RFID.LF
         {
 
             bool bComplete = false;
-            byte[] _arrRead = new byte[1] { 0 };
+            byte[] arrRead = new byte[1] { 0 };
             EERROR bRet = EERROR.ER_OK;
 
             while (bRet == EERROR.ER_OK && bComplete == false)
             {
 
-                if ((bRet = _clsTransport.Read(ref _arrRead, nRetry)) == EERROR.ER_OK)
+                if ((bRet = _clsTransport.Read(ref arrRead, nRetry)) == EERROR.ER_OK)
                 {
 
-                    if (_arrRead.Length > 2 && _arrRead[_arrRead.Length - 2] == 0x0d && _arrRead[_arrRead.Length - 1] == 0x0a)
+                    if (arrRead.Length > 2 && arrRead[arrRead.Length - 2] == 0x0d && arrRead[arrRead.Length - 1] == 0x0a)
                     {
-                        arrData = new byte[_arrRead.Length - 2];
-                        Array.Copy(_arrRead, arrData, arrData.Length);
+                        arrData = new byte[arrRead.Length - 2];
+                        Array.Copy(arrRead, arrData, arrData.Length);
                         bComplete = true;
                     }
                     if (bComplete == false)
                     {
-                        byte[] _arrTemp = new byte[_arrRead.Length + 1];
-                        _arrRead.CopyTo(_arrTemp, 0);
-                        _arrRead = _arrTemp;
+                        byte[] arrTemp = new byte[arrRead.Length + 1];
+                        arrRead.CopyTo(arrTemp, 0);
+                        arrRead = arrTemp;
                     }
                 }
             }
@@ -133,11 +133,11 @@ namespace Dalsavan.RFID.LF
 
         EERROR EnterContReadMode()
         {
-            bool _bContStatus = false;
+            bool bContStatus = false;
             EERROR bRet;
 
-            bRet = IsContinuesReadMode(ref _bContStatus);
-            if (bRet == EERROR.ER_OK && _bContStatus == false)
+            bRet = IsContinuesReadMode(ref bContStatus);
+            if (bRet == EERROR.ER_OK && bContStatus == false)
             {
                 byte[] arrCmd = new byte[1] { 0x63 };
                 bRet = SendCmd(arrCmd, null);
