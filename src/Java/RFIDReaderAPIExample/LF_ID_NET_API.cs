@@ -424,7 +424,7 @@ namespace Dalsavan.RFID.LF
         public EERROR Login(byte[] arrLogin)
         {
             byte[] arrCmdIn = new byte[1] { 0x6c };
-            byte[] arrRecv = null;
+            byte[] arrRecv;
 
             EERROR bRet = SendCmd(arrCmdIn, arrLogin);
 
